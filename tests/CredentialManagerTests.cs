@@ -166,6 +166,49 @@ namespace TeltaTro.MelsaNex.micm.Tests
         }
 
         [Fact]
+        public void GetAndAuthenticateRetryAFailedHandshakeOnceWithTls12()
+        {
+            var protocols = new System.Collections.Generic.List<SecurityProtocolType>();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            // Notes the protocols that each connection was asked with, reads the start of its ClientHello
+            // and answers with a fatal handshake_failure alert.
+            Task.Run(() =>
+            {
+                for (int served = 0; served < 10; served++)
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        lock (protocols)
+                        {
+                            protocols.Add(ServicePointManager.SecurityProtocol);
+                        }
+                        new BinaryReader(client.GetStream()).ReadBytes(5);
+                        client.GetStream().Write(new byte[] { 21, 3, 1, 0, 2, 2, 40 }, 0, 7);
+                    }
+                }
+            });
+            try
+            {
+                var uri = new Uri("https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+                var webEx = Assert.Throws<WebException>(() => new CredentialManager().Get(_owner, uri, 5, 5, _responseFilename));
+                Assert.Equal(WebExceptionStatus.SecureChannelFailure, webEx.Status);
+                webEx = Assert.Throws<WebException>(() => new CredentialManager().Authenticate(_owner, uri, 5, 5));
+                Assert.Equal(WebExceptionStatus.SecureChannelFailure, webEx.Status);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+            lock (protocols)
+            {
+                Assert.Equal(4, protocols.Count);
+                Assert.Equal(SecurityProtocolType.Tls12, protocols[1]);
+                Assert.Equal(SecurityProtocolType.Tls12, protocols[3]);
+            }
+        }
+
+        [Fact]
         public void ProxyPromptsForProxyCredentials()
         {
             string proxyAuthorization = null;

@@ -211,9 +211,9 @@ namespace TeltaTro.MelsaNex.micm
                             }
                             else if (WebExceptionStatus.SecureChannelFailure == webEx.Status)
                             {
-                                if (SecurityProtocolType.Ssl3 != ServicePointManager.SecurityProtocol)
+                                if (SecurityProtocolType.Tls12 != ServicePointManager.SecurityProtocol)
                                 {
-                                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                 }
                                 else
                                 {
@@ -379,9 +379,9 @@ namespace TeltaTro.MelsaNex.micm
                         }
                         else if (WebExceptionStatus.SecureChannelFailure == webEx.Status)
                         {
-                            if (SecurityProtocolType.Ssl3 != ServicePointManager.SecurityProtocol)
+                            if (SecurityProtocolType.Tls12 != ServicePointManager.SecurityProtocol)
                             {
-                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                             }
                             else
                             {
