@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -168,7 +169,7 @@ namespace TeltaTro.MelsaNex.micm.Tests
         [Fact]
         public void GetAndAuthenticateRetryAFailedHandshakeOnceWithTls12()
         {
-            var protocols = new System.Collections.Generic.List<SecurityProtocolType>();
+            var protocols = new List<SecurityProtocolType>();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             // Notes the protocols that each connection was asked with, reads the start of its ClientHello
