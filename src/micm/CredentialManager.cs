@@ -432,8 +432,8 @@ namespace TeltaTro.MelsaNex.micm
                 int numberChars;
                 while ((numberChars = xmlReader.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    byte[] writezip = encoding.GetBytes(buffer, 0, numberChars);
-                    outputStream.Write(writezip, 0, writezip.Length);
+                    byte[] bytes = encoding.GetBytes(buffer, 0, numberChars);
+                    outputStream.Write(bytes, 0, bytes.Length);
                 }
             }
             finally
