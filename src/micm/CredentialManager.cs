@@ -481,8 +481,7 @@ namespace TeltaTro.MelsaNex.micm
 
         private static bool SecurityAlertDialog(Uri uri, X509Certificate certificate, string message)
         {
-            bool result = SecurityAlert.ShowDialog(uri, certificate, message);
-            return result;
+            return SecurityAlert.ShowDialog(uri, certificate, message);
         }
 
         private static void ValidateChain(Uri uri, X509Certificate certificate, X509Chain chain)

@@ -46,9 +46,7 @@ namespace TeltaTro.MelsaNex.micm
             certStruct.nStartPage = 0;
 
             bool propChanged = false;
-            bool result = CryptUIDlgViewCertificate(ref certStruct, ref propChanged);
-
-            return result;
+            return CryptUIDlgViewCertificate(ref certStruct, ref propChanged);
         }
 
         private void btnYes_Click(object sender, RoutedEventArgs e)
